@@ -24,7 +24,7 @@ namespace cryptography
         /// </summary>
         public string stMessage
         {
-            get { return string.Join("\n", _lstMessage.ToArray()); }
+            get { return null == _lstMessage ? string.Empty : string.Join("\n", _lstMessage.ToArray()); }
         }
 
         /// <summary>
