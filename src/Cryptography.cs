@@ -419,10 +419,7 @@ namespace cryptography
                     encryptedAesKey = buffer;
 
                     // Decrypt
-                    using (RSACryptoServiceProvider PrivateKey = ((RSACryptoServiceProvider)certPrivateKey.PrivateKey))
-                    {
-                        aesKey = PrivateKey.Decrypt(encryptedAesKey, false);
-                    }
+                    aesKey = ((RSACryptoServiceProvider)certPrivateKey.PrivateKey).Decrypt(encryptedAesKey, false);
                 }
 
                 if (48 == aesKey.Length)
