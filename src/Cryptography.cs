@@ -705,18 +705,17 @@ namespace cryptography
                 x.PreserveWhitespace = true;
 
 
-                XmlReader srXml = XmlReader.Create(xmlFilePath);
-                x.Load(srXml);
+                using (XmlReader srXml = XmlReader.Create(xmlFilePath))
+                {
+                    x.Load(srXml);
+                }
 
                 SignedXml signedXml = new SignedXml(x);
 
                 CspParameters csParam = new CspParameters();
                 csParam.KeyContainerName = "XML_DSIG_RSA_KEY";
 
-                RSACryptoServiceProvider key = new RSACryptoServiceProvider(new CspParameters()
-                {
-                    KeyContainerName = "XML_DSIG_RSA_KEY"
-                });
+                RSACryptoServiceProvider key = new RSACryptoServiceProvider(new CspParameters(24));
 
                 string certXml = cert.PrivateKey.ToXmlString(true);
 
@@ -1084,7 +1083,11 @@ namespace cryptography
                             throw new IOException("Zip entry is outside the extract path: " + entry.FullName);
                         }
 
-                        entry.ExtractToFile(destinationPath);
+                        Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
+                        if (!string.IsNullOrEmpty(entry.Name))
+                        {
+                            entry.ExtractToFile(destinationPath);
+                        }
 
                         reVal = true;
                     }

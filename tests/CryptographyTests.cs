@@ -159,7 +159,7 @@ namespace cryptography.Tests
         }
 
         [Fact]
-        public void ZipFiles_ExtraZip_RoundTrip()
+        public void ZipFiles_ExtraZip_RoundTrip_FoldersToo()
         {
             Assert.True(crypto.ZipFiles(In("files.zip"), Write("a.txt", "alpha"), Write("b.xml", Xml)));
             string outDir = Directory.CreateDirectory(In("out")).FullName;
@@ -167,6 +167,19 @@ namespace cryptography.Tests
             Assert.True(crypto.ExtraZip(In("files.zip"), outDir));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(outDir, "a.txt")));
             Assert.Equal(Xml, File.ReadAllText(Path.Combine(outDir, "b.xml")));
+
+            using (ZipArchive archive = new ZipArchive(File.Create(In("folders.zip")), ZipArchiveMode.Create))
+            {
+                archive.CreateEntry("empty/");
+                using (StreamWriter writer = new StreamWriter(archive.CreateEntry("sub/deeper/c.txt").Open()))
+                {
+                    writer.Write("gamma");
+                }
+            }
+
+            Assert.True(crypto.ExtraZip(In("folders.zip"), outDir));
+            Assert.True(Directory.Exists(Path.Combine(outDir, "empty")));
+            Assert.Equal("gamma", File.ReadAllText(Path.Combine(outDir, "sub", "deeper", "c.txt")));
         }
 
         [Fact]
