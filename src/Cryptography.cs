@@ -414,9 +414,8 @@ namespace cryptography
                 // read Key file
                 using (fin = new FileStream(inKeyFile, FileMode.Open, FileAccess.Read))
                 {
-                    byte[] buffer = new byte[fin.Length];
-                    fin.Read(buffer, 0, buffer.Length);
-                    encryptedAesKey = buffer;
+                    encryptedAesKey = new byte[fin.Length];
+                    fin.Read(encryptedAesKey, 0, encryptedAesKey.Length);
 
                     // Decrypt
                     aesKey = ((RSACryptoServiceProvider)certPrivateKey.PrivateKey).Decrypt(encryptedAesKey, false);
@@ -717,10 +716,8 @@ namespace cryptography
 
                 RSACryptoServiceProvider key = new RSACryptoServiceProvider(new CspParameters(24));
 
-                string certXml = cert.PrivateKey.ToXmlString(true);
-
                 //Import the key from the certificate
-                key.FromXmlString(certXml);
+                key.FromXmlString(cert.PrivateKey.ToXmlString(true));
 
                 //use the private key to sign the document      
                 signedXml.SigningKey = key;
@@ -875,7 +872,7 @@ namespace cryptography
                 signedXml.LoadXml((XmlElement)nodeList[0]);
 
                 // Check the signature and return the result.
-                reVal = signedXml.CheckSignature(((AsymmetricAlgorithm)(cert.PublicKey.Key)));
+                reVal = signedXml.CheckSignature(cert.PublicKey.Key);
             }
             catch (Exception e)
             {
@@ -940,7 +937,7 @@ namespace cryptography
                 signedXml.LoadXml((XmlElement)nodeList[0]);
 
                 // Check the signature and return the result.
-                reVal = signedXml.CheckSignature(((AsymmetricAlgorithm)(cert.PublicKey.Key)));
+                reVal = signedXml.CheckSignature(cert.PublicKey.Key);
             }
             catch (Exception e)
             {
@@ -982,10 +979,8 @@ namespace cryptography
                     if (!reVal)
                     {
                         //输出证书链
-                        var chainEnumerator = chain.ChainElements.GetEnumerator();
-                        while (chainEnumerator.MoveNext())
+                        foreach (X509ChainElement element in chain.ChainElements)
                         {
-                            X509ChainElement element = chainEnumerator.Current;
                             foreach (X509ChainStatus status in element.ChainElementStatus)
                             {
                                 cbMessage("Verify Signature Cert Error: " + status.StatusInformation);
