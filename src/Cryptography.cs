@@ -249,11 +249,11 @@ namespace cryptography
         ///     true/false
         ///     true: 成功
         ///     false: 失败
-        /// descrption:
+        /// description:
         ///使用一个密码匙加密
         ///1）将明文读到FileStream中
-        ///2，将AES加密法算进驱入CryptoStream
-        ///3) 将加密文因为FileStream写入
+        ///2）将AES加密算法装入CryptoStream
+        ///3）将密文通过FileStream写入
         /// </summary>
         /// <param name="inDatafileName"></param>
         /// <param name="outDatafileName"></param>
