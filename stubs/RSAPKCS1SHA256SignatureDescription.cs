@@ -1,5 +1,5 @@
 // Stand-in for System.Deployment.Internal.CodeSigning.RSAPKCS1SHA256SignatureDescription, a class of the
-// .NET Framework itself that neither the net48 reference assemblies nor Mono's class libraries hold.
+// .NET Framework's System.Deployment that Mono's System.Deployment lacks, so code built against it fails under Mono.
 // src/Cryptography.cs registers it with CryptoConfig for "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
 // it gives SignedXml what it asks of a SignatureDescription: the digest, the formatter and the deformatter.
 using System.Security.Cryptography;
