@@ -711,9 +711,6 @@ namespace cryptography
 
                 SignedXml signedXml = new SignedXml(x);
 
-                CspParameters csParam = new CspParameters();
-                csParam.KeyContainerName = "XML_DSIG_RSA_KEY";
-
                 RSACryptoServiceProvider key = new RSACryptoServiceProvider(new CspParameters(24));
 
                 //Import the key from the certificate
